@@ -26,10 +26,10 @@ namespace DawsClient
         if (RegistryHelper.GetSetting("Debug_UseTestServerDaws", 0) == 1)
         {
           Log.Debug("Using TEST SERVER for DAWS.");
-          return "https://logging-test.example/Action/LogEvent";
+          return RegistryHelper.GetSetting("DawsTestServerUrl", "https://logging-test.example/Action/LogEvent");
         }
 
-        return "https://logging.example/Action/LogEvent";
+        return RegistryHelper.GetSetting("DawsServerUrl", "https://logging.example/Action/LogEvent");
       }
     }
 

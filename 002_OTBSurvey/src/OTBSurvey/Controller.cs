@@ -82,7 +82,14 @@ namespace OTBSurvey
                     binding,
                     k.WinSvcEndpointName);
 
-                _host.Open();
+                try
+                {
+                    _host.Open();
+                }
+                catch (Exception ex)
+                {
+                    Log.Error("Unable to open the UI channel.", ex);
+                }
 
                 if (State.Default.SurveyComplete)
                 {
@@ -507,9 +514,7 @@ namespace OTBSurvey
                                         xnod.Attributes["Url"].Value = rtf;
                                     }
                                 }
-                                Stream strm1 = client.OpenWrite(tempXMLFile);
-                                doc.Save(strm1);
-                                strm1.Close();
+                                doc.Save(tempXMLFile);
 
                                 State.Default.ResponseXmlfile = Path.Combine(OTBSurveyWebClient.Constants.File.AppDataUnlockedPath, "OTBSResults.XML");
                                 State.Default.Save();

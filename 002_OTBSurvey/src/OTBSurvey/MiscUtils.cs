@@ -15,6 +15,8 @@ using Torritix.Pla.Azure.MessageClient;
 using DawsClient;
 
 using OTBSurveyWebClient;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
+using DeviceInfo = OTBSurveyWebClient.DeviceInfo;
 using System.Threading;
 
 namespace OTBSurvey

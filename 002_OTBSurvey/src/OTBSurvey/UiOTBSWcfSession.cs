@@ -4,6 +4,8 @@ using System.Linq;
 using System.ServiceModel;
 using log4net;
 
+using k = OTBSurveyWebClient.Constants;
+
 namespace OTBSurvey
 {
     /// <summary>

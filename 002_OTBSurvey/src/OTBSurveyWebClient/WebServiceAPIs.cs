@@ -9,6 +9,7 @@ using log4net;
 using Microsoft.Win32;
 using OTBSurvey;
 using OTBSurvey.Core;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 namespace OTBSurveyWebClient
 {

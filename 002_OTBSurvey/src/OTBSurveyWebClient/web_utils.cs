@@ -18,12 +18,12 @@ namespace OTBSurveyWebClient
 
         static string EventUrlBase
         {
-            get { return "https://api.example/api/"; }
+            get { return OTBSurvey.RegistryHelper.GetSetting(Constants.ConfigKey.WebApiUrl, "https://api.example/api/"); }
         }
 
         static string EventUrlDevBase
         {
-            get { return "https://api-staging.example/api/"; }
+            get { return OTBSurvey.RegistryHelper.GetSetting(Constants.ConfigKey.WebApiDevUrl, "https://api-staging.example/api/"); }
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace OTBSurveyWebClient
                 var eventUrl = EventUrlBase;
                 // A Debug_UseDevServer setting of 1 switches every request to the staging base
                 // URL.
-                if (OTBSurvey.RegistryHelper.GetSetting(OTBSurvey.k.ConfigKey.Debug_UseDevServer, 0) == 1)
+                if (OTBSurvey.RegistryHelper.GetSetting(Constants.ConfigKey.Debug_UseDevServer, 0) == 1)
                 {
                     Log.DebugFormat("Using Dev Server {0}", EventUrlDevBase);
                     eventUrl = EventUrlDevBase;
@@ -47,7 +47,7 @@ namespace OTBSurveyWebClient
                 // The enum member name becomes the final path segment, for example base +
                 // "SurveyResults".
                 eventUrl = eventUrl + eventType.ToString();
-                HttpWebRequest request = CreateRequest(eventUrl, restfulMethod, httpType, httpRequest, OTBSurvey.k.OTBSApiKey, OTBSurvey.k.OTBSSK);
+                HttpWebRequest request = CreateRequest(eventUrl, restfulMethod, httpType, httpRequest, Constants.OTBSApiKey, Constants.OTBSSK);
 
                 // Timeouts are in milliseconds: 360000 is six minutes, 300000 is five.
                 request.Timeout = 360000;
@@ -154,9 +154,9 @@ namespace OTBSurveyWebClient
             string hmac = Encryption.ComputeHash(secretKey, stringToHash);
 
             // Create Http Headers
-            request.Headers.Add(OTBSurvey.k.OTBSApiKeyHeaderName, apiKey);
-            request.Headers.Add(OTBSurvey.k.OTBSEventDateTimeHeaderName, timestamp);
-            request.Headers.Add(OTBSurvey.k.OTBSHmacHeaderName, hmac);
+            request.Headers.Add(Constants.OTBSApiKeyHeaderName, apiKey);
+            request.Headers.Add(Constants.OTBSEventDateTimeHeaderName, timestamp);
+            request.Headers.Add(Constants.OTBSHmacHeaderName, hmac);
 
             // A proxy is set only when the system proxy does not bypass the base URL, and it
             // authenticates with the service account's default credentials.
@@ -519,7 +519,7 @@ namespace OTBSurveyWebClient
             {
                 if (_displaySize == string.Empty)
                 {
-                    string path = System.IO.Path.Combine(OTBSurvey.k.File.AppDataUnlockedPath, "DPI.txt");
+                    string path = System.IO.Path.Combine(Constants.File.AppDataUnlockedPath, "DPI.txt");
                     using (var sr = new StreamReader(path))
                     {
                         _displaySize = sr.ReadLine();
@@ -540,7 +540,7 @@ namespace OTBSurveyWebClient
             {
                 if (_dpi == string.Empty)
                 {
-                    string path = System.IO.Path.Combine(OTBSurvey.k.File.AppDataUnlockedPath, "DPI.txt");
+                    string path = System.IO.Path.Combine(Constants.File.AppDataUnlockedPath, "DPI.txt");
                     using (var sr = new StreamReader(path))
                     {
                         _dpi = sr.ReadLine();
@@ -562,7 +562,7 @@ namespace OTBSurveyWebClient
             {
                 if (_languageCultureName == string.Empty)
                 {
-                    string path = System.IO.Path.Combine(OTBSurvey.k.File.AppDataUnlockedPath, "DPI.txt");
+                    string path = System.IO.Path.Combine(Constants.File.AppDataUnlockedPath, "DPI.txt");
                     using (var sr = new StreamReader(path))
                     {
                         _languageCultureName = sr.ReadLine();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using OTBSurveyWebClient;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 using Torritix.Pla.Azure.MessageClient;
 
 namespace OTBSurvey.Core

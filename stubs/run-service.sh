@@ -1,0 +1,24 @@
+#!/usr/bin/env bash
+# Starts the stand-in server and, against it, the service under mono-service (after a build of the
+# solution). Logs: run/standin.log and 002_OTBSurvey/bin/Debug/net48/OTBSurvey.log; the service's
+# pid is in run/otbsurvey.lock, and `kill $(cat run/otbsurvey.lock)` stops it through OnStop.
+# TORRITIX_SERVICE_TAG is the device's service tag; PORT the stand-in server's port.
+set -e
+cd "$(dirname "$0")/.."
+PORT=${PORT:-8900}
+SERVICE=$PWD/002_OTBSurvey/bin/Debug/net48
+mkdir -p run
+cp stubs/OTBSTray/bin/Debug/net48/OTBSTray.exe "$SERVICE/"
+
+csharp -e "var key = @\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix\\Torritix Customer Connect\";
+Microsoft.Win32.Registry.SetValue(key, \"DawsServerUrl\", \"http://127.0.0.1:$PORT/Action/LogEvent\");
+Microsoft.Win32.Registry.SetValue(key, \"WebApiUrl\", \"http://127.0.0.1:$PORT/api/\");
+Microsoft.Win32.Registry.SetValue(key, \"PlatinumWebSvcEndPoint\", \"http://127.0.0.1:$PORT/\");"
+
+(cd stubs/StandInServer/bin/Debug/net48 && exec mono StandInServer.exe port=$PORT $STANDIN_SETTINGS \
+  "files=data;../../../../OTBSurveyFrame/bin/Debug/net48;../../../../Installer/bin/Debug/net48" </dev/null >>"$OLDPWD/run/standin.log" 2>&1 &)
+sleep 2
+
+export TORRITIX_SERVICE_TAG=${TORRITIX_SERVICE_TAG:-ABC1234}
+export APPLICATIONINSIGHTS_CONNECTION_STRING="InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=http://127.0.0.1:$PORT/"
+mono-service -l:"$PWD/run/otbsurvey.lock" -d:"$SERVICE" "$SERVICE/OTBSurvey.exe"
