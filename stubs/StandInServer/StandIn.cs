@@ -51,6 +51,11 @@ namespace StandInServer
         }
 
         public string BaseUrl { get; private set; }
+
+        /// <summary>
+        /// The server's own folder, which holds data/ and against which the files folders are taken.
+        /// </summary>
+        private static readonly string Folder = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
         public Action<Record> OnRecord;
 
         public List<Record> Records
@@ -171,7 +176,7 @@ namespace StandInServer
 
         private JObject Data()
         {
-            return JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "platinum.json")));
+            return JObject.Parse(File.ReadAllText(Path.Combine(Folder, "data", "platinum.json")));
         }
 
         /// <summary>
@@ -225,7 +230,7 @@ namespace StandInServer
             bytes = null;
             foreach (var folder in Setting("files").Split(';'))
             {
-                var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder, Path.GetFileName(name));
+                var file = Path.Combine(Folder, folder, Path.GetFileName(name));
                 if (!File.Exists(file)) continue;
                 bytes = File.ReadAllBytes(file);
                 Add(new Record { Kind = "File", Path = "/files/" + name });
@@ -306,7 +311,7 @@ namespace StandInServer
                         Add(record);
                         return 204;
                     }
-                answer = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "survey.xml")).Replace("{base}", BaseUrl);
+                answer = File.ReadAllText(Path.Combine(Folder, "data", "survey.xml")).Replace("{base}", BaseUrl);
             }
             else
             {

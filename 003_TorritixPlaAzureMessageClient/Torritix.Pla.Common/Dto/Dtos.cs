@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using Newtonsoft.Json;
 
 namespace Torritix.Pla.Common.Dto
 {
@@ -33,6 +34,7 @@ namespace Torritix.Pla.Common.Dto
         public string Token { get; set; }
         public DateTime ExpiresUtc { get; set; }
 
+        [JsonIgnore]
         public bool HasExpired
         {
             get { return DateTime.UtcNow >= ExpiresUtc.ToUniversalTime(); }
@@ -56,6 +58,7 @@ namespace Torritix.Pla.Common.Dto
         /// <summary>
         /// A file needs a name and some content; the service tag may come from the configuration.
         /// </summary>
+        [JsonIgnore]
         public bool IsValidRequest
         {
             get { return !string.IsNullOrWhiteSpace(FileName) && !string.IsNullOrEmpty(FileContent); }
