@@ -39,7 +39,10 @@ namespace StandInServer
     public class StandIn : IDisposable
     {
         public const string EventHubName = "torritix-events";
-        private readonly Dictionary<string, string> _settings;
+        /// <summary>
+        /// The settings, which a caller may change while the server runs.
+        /// </summary>
+        public readonly Dictionary<string, string> Settings;
         private readonly HttpListener _listener = new HttpListener();
         private readonly Dictionary<string, DateTime> _tokens = new Dictionary<string, DateTime>();
         private readonly HashSet<string> _devicesAnswered = new HashSet<string>();
@@ -47,7 +50,7 @@ namespace StandInServer
 
         public StandIn(IDictionary<string, string> settings)
         {
-            _settings = new Dictionary<string, string>(settings);
+            Settings = new Dictionary<string, string>(settings);
         }
 
         public string BaseUrl { get; private set; }
@@ -66,7 +69,7 @@ namespace StandInServer
         public string Setting(string name)
         {
             string value;
-            return _settings.TryGetValue(name, out value) ? value : "";
+            return Settings.TryGetValue(name, out value) ? value : "";
         }
 
         /// <summary>

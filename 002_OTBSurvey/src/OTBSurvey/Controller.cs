@@ -1092,7 +1092,7 @@ namespace OTBSurvey
             _SubmitLaterTimer = new Timer(SubmitLaterTimerExpired, null, timerInterval, -1);
 
             var intervalLeft = _SubmitLaterTimerInterval - timerInterval;
-            State.Default.SubmitLaterTimerStartTime = DateTime.Now.AddMinutes(-intervalLeft);
+            State.Default.SubmitLaterTimerStartTime = DateTime.Now.AddMilliseconds(-intervalLeft);
             State.Default.Save();
         }
 
@@ -1144,7 +1144,7 @@ namespace OTBSurvey
             if (_PromptUserLaterTimer != null) _PromptUserLaterTimer.Dispose();
             _PromptUserLaterTimer = new Timer(PromptUserLaterTimerExpired, null, timerInterval, -1);
             var intervalLeft = _PromptUserLaterTimerInterval - timerInterval;
-            State.Default.PromptUserLaterTimerStartTime = DateTime.Now.AddMinutes(-intervalLeft);
+            State.Default.PromptUserLaterTimerStartTime = DateTime.Now.AddMilliseconds(-intervalLeft);
             State.Default.Save();
         }
   
