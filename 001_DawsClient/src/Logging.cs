@@ -7,11 +7,9 @@ namespace DawsClient
   /// </summary>
   public static class Logging
   {
-    public const string WinServiceLoggerName = "WinServiceLogger";
-
     public static ILog GetWinServiceLogger()
     {
-      return LogManager.GetLogger(WinServiceLoggerName);
+      return LogManager.GetLogger("WinServiceLogger");
     }
   }
 }
