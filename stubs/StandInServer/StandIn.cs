@@ -127,7 +127,7 @@ namespace StandInServer
                 if (path.EndsWith("/Action/LogEvent"))
                     status = LogEvent(request, path);
                 else if (path == "/v2/track")
-                    answer = Track(request, body);
+                    answer = Track(body);
                 else if (path.StartsWith("/files/"))
                     status = SendFile(path.Substring(7), out file);
                 else if (path == "/api/Version")
@@ -202,7 +202,7 @@ namespace StandInServer
         /// <summary>
         /// Application Insights: gzip'ed or plain JSON lines, each an envelope with baseData.
         /// </summary>
-        private string Track(HttpListenerRequest request, byte[] body)
+        private string Track(byte[] body)
         {
             Stream stream = new MemoryStream(body);
             if (body.Length > 1 && body[0] == 0x1f && body[1] == 0x8b)
