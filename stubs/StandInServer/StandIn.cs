@@ -155,7 +155,7 @@ namespace StandInServer
             }
             else if (status != 204)
             {
-                // A survey declares utf-16, and is sent so, with its byte order mark.
+                // A survey declared utf-16 is sent so, with its byte order mark; the rest as utf-8.
                 var encoding = answer.Contains("encoding=\"utf-16\"") ? Encoding.Unicode : Encoding.UTF8;
                 var bytes = encoding == Encoding.UTF8 ? encoding.GetBytes(answer) : encoding.GetPreamble().Concat(encoding.GetBytes(answer)).ToArray();
                 response.ContentType = (answer.StartsWith("<") ? "application/xml; charset=" : "application/json; charset=") + encoding.WebName;
@@ -314,7 +314,7 @@ namespace StandInServer
                         Add(record);
                         return 204;
                     }
-                answer = File.ReadAllText(Path.Combine(Folder, "data", "survey.xml")).Replace("{base}", BaseUrl);
+                answer = File.ReadAllText(Path.Combine(Folder, "data", "survey.xml")).Replace("{base}", BaseUrl).Replace("{encoding}", Setting("surveyEncoding"));
             }
             else
             {

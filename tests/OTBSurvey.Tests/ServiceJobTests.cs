@@ -59,9 +59,12 @@ public class ServiceJobTests : ServiceTestBase
         Assert.Empty(Records("/api/SurveyRequest"));
     }
 
-    [Fact]
-    public void SurveyOffered_DownloadsItsFilesRewritesTheSurveyAndArmsThePromptLaterTimer()
+    [Theory]
+    [InlineData("utf-16")]
+    [InlineData("utf-8")]
+    public void SurveyOffered_DownloadsItsFilesRewritesTheSurveyAndArmsThePromptLaterTimer(string declared)
     {
+        Server.Settings["surveyEncoding"] = declared;
         OfferSurvey("1");
 
         Assert.Single(Records("/files/OTBSurveyFrame.exe"));
@@ -77,6 +80,7 @@ public class ServiceJobTests : ServiceTestBase
         Assert.True(File.Exists(survey.SelectSingleNode("Survey/Assets/Asset[@Type='RtfFile']/@Url").Value));
         Assert.InRange(State.Default.PromptUserLaterTimerStartTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
         Assert.Equal(1, State.Default.SubmitLaterCount);
+        Assert.Equal(declared, State.Default.UTFSetting);
     }
 
     [Fact]

@@ -44,6 +44,7 @@ public abstract class ServiceTestBase
         ServiceTag = "TEST" + Interlocked.Increment(ref _devices);
         _firstRecord = Server.Records.Count;
         Server.Settings["clientVersion"] = "1.0.0.0";
+        Server.Settings["surveyEncoding"] = "utf-16";
         Registry.SetValue(SettingsKey, "DawsServerUrl", Server.BaseUrl + "Action/LogEvent");
         Registry.SetValue(SettingsKey, k.ConfigKey.WebApiUrl, Server.BaseUrl + "api/");
         Registry.SetValue(SettingsKey, k.ConfigKey.PlatinumWebSvcEndPoint, Server.BaseUrl);

@@ -333,7 +333,7 @@ namespace OTBSurvey
                 try
                 {
                     XmlReaderSettings set = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null };
-                    XmlReader reader = XmlReader.Create(new MemoryStream(Encoding.Unicode.GetBytes(response ?? "")), set);
+                    XmlReader reader = XmlReader.Create(new StringReader(response ?? ""), set);
                    
                     var doc = new XmlDocument();
                     doc.Load(reader);
