@@ -289,9 +289,8 @@ namespace DawsClient
                         }
                     }
 
-                    // The BIOS fallback runs only when the product identifier was empty. A
-                    // non-empty identifier that is not 7 characters long skips the fallback.
-                    if (serialNumber == "")
+                    // The BIOS fallback runs whenever the product identifier gave no tag.
+                    if (_serviceTag.Trim() == string.Empty)
                     {
                         mos = new ManagementObjectSearcher("SELECT SerialNumber FROM Win32_BIOS");
 
@@ -757,11 +756,12 @@ namespace DawsClient
         {
           try
           {
-            // A device that is not a test device leaves _isTd empty, so the check runs again on
-            // every call. Only a test device caches "1", and an exception caches "0".
+            // A test device caches "1"; any other device, or an exception, caches "0".
             if (_isTd == string.Empty)
               if (IsTestDevice())
                 _isTd = "1";
+              else
+                _isTd = "0";
           }
           catch (Exception ex)
           {
@@ -854,17 +854,18 @@ namespace DawsClient
         {
             Collection<Version> versions = new Collection<Version>();
 
-            RegistryKey installedVersions = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP");
+            using RegistryKey installedVersions = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP");
             if (installedVersions != null)
             {
                 string[] versionNames = installedVersions.GetSubKeyNames();
                 foreach (string versionName in versionNames)
                 {
-                    GetDotNetVersion(installedVersions.OpenSubKey(versionName), versionName, versions);
+                    using RegistryKey versionKey = installedVersions.OpenSubKey(versionName), clientKey = versionKey.OpenSubKey("Client"), fullKey = versionKey.OpenSubKey("Full");
+                    GetDotNetVersion(versionKey, versionName, versions);
                     // The Client and Full subkeys are checked separately. Duplicate versions are
                     // dropped by the Contains check in GetDotNetVersion.
-                    GetDotNetVersion(installedVersions.OpenSubKey(versionName).OpenSubKey("Client"), versionName, versions);
-                    GetDotNetVersion(installedVersions.OpenSubKey(versionName).OpenSubKey("Full"), versionName, versions);
+                    GetDotNetVersion(clientKey, versionName, versions);
+                    GetDotNetVersion(fullKey, versionName, versions);
                 }
             }
 
@@ -931,10 +932,16 @@ namespace DawsClient
                         int sz = Marshal.SizeOf(systemTime);
 
                         IntPtr ptr = Marshal.AllocHGlobal(sz);
+                        try
+                        {
+                            Marshal.Copy(value, 0, ptr, sz);
 
-                        Marshal.Copy(value, 0, ptr, sz);
-
-                        systemTime = (SYSTEMTIME)Marshal.PtrToStructure(ptr, systemTime.GetType());
+                            systemTime = (SYSTEMTIME)Marshal.PtrToStructure(ptr, systemTime.GetType());
+                        }
+                        finally
+                        {
+                            Marshal.FreeHGlobal(ptr);
+                        }
 
                         // The parts are not zero-padded, so a date such as 5 March 2013 becomes
                         // "2013-3-5".

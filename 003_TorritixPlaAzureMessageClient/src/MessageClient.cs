@@ -134,8 +134,8 @@
 
         private string EndPointInfoGet(EndPointInfoRequest endPointRequest)
         {
-            // A configured WebSvcPath replaces the default path here and in every other call that
-            // reads it. Only an empty or whitespace value falls back to the per-call default.
+            // A configured WebSvcPath replaces the default path of this call; an empty or
+            // whitespace value falls back to it. The other calls keep their own paths.
             string webSvcPath = Configuration.WebSvcPath;
             if (string.IsNullOrWhiteSpace(webSvcPath))
                 webSvcPath = Default_WebSvc_GetEndpointInfo;
@@ -234,7 +234,7 @@
                 // -----------Create Event Broker Client ----------------------
                 step = "EventHubClient.CreateFromConnectionString(" + _endpointinfo.NamespaceUrl + ")";
                 // A new sender is created for each send, tied to the connection string and token
-                // of this call.
+                // of this call, and closed once the send is done.
                 EventHubSender sender = EventHubSender.CreateFromConnectionString(connectionString);
 
                 // -----------Create Event Data -------------------------------
@@ -245,7 +245,14 @@
                 // -----------Send the Message --------------------------------
                 step = "Send()";
                 Trace.TraceInformation("Sending message: {0} | {1} | \n{2}", DateTime.UtcNow, messageId, messageJson);
-                sender.Send(message);
+                try
+                {
+                    sender.Send(message);
+                }
+                finally
+                {
+                    sender.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -276,9 +283,7 @@
                 request.ServiceTag = Configuration.ServiceTag;
 
 
-            string webSvcPath = Configuration.WebSvcPath;
-            if (string.IsNullOrWhiteSpace(webSvcPath))
-                webSvcPath = Default_WebSvc_UploadFile;
+            string webSvcPath = Default_WebSvc_UploadFile;
 
             string jsonString = string.Empty;
             // ----------- Make Hmac for Server Authorization ----------------
@@ -316,9 +321,7 @@
         /// </summary>
         public List<Field> KnownFields(EndPointInfoRequest endPointRequest)
         {
-            string webSvcPath = Configuration.WebSvcPath;
-            if (string.IsNullOrWhiteSpace(webSvcPath))
-                webSvcPath = Default_WebSvc_KnownFields;
+            string webSvcPath = Default_WebSvc_KnownFields;
 
             List<Field> frozenlist = null;
             // ----------- Make Hmac for Server Authorization ----------------
@@ -328,14 +331,14 @@
             using (HttpClient client = MakeClient(Configuration.WebSvcEndPoint, Configuration.ApiKey, hmac, Configuration.Timeout))
             {
                 HttpResponseMessage response = client.PostAsJsonAsync<EndPointInfoRequest>(webSvcPath, endPointRequest).Result;
-                // The body is deserialized as a list before the status is checked.
-                frozenlist = response.Content.ReadAsAsync<List<Field>>().Result;
-
                 if (!response.IsSuccessStatusCode)
                 {
-                    Trace.TraceError("{0} ({1}) {2}", (int)response.StatusCode, response.ReasonPhrase, frozenlist);
+                    Trace.TraceError("{0} ({1}) {2}", (int)response.StatusCode, response.ReasonPhrase, response.Content.ReadAsStringAsync().Result);
                     throw new WebException(response.ReasonPhrase, WebExceptionStatus.ReceiveFailure);
                 }
+
+                // The body is deserialized as a list once the status is a success.
+                frozenlist = response.Content.ReadAsAsync<List<Field>>().Result;
 
             }
 
@@ -348,9 +351,7 @@
         /// </summary>
         public List<EventType> EventTypes(EndPointInfoRequest endPointRequest)
         {
-            string webSvcPath = Configuration.WebSvcPath;
-            if (string.IsNullOrWhiteSpace(webSvcPath))
-                webSvcPath = Default_WebSvc_EventTypes;
+            string webSvcPath = Default_WebSvc_EventTypes;
 
             List<EventType> frozenlist = null;
             // ----------- Make Hmac for Server Authorization ----------------
@@ -360,23 +361,21 @@
             using (HttpClient client = MakeClient(Configuration.WebSvcEndPoint, Configuration.ApiKey, hmac, Configuration.Timeout))
             {
                 HttpResponseMessage response = client.PostAsJsonAsync<EndPointInfoRequest>(webSvcPath, endPointRequest).Result;
-                // The body is deserialized as a list before the status is checked.
-                frozenlist = response.Content.ReadAsAsync<List<EventType>>().Result;
-
                 if (!response.IsSuccessStatusCode)
                 {
-                    Trace.TraceError("{0} ({1}) {2}", (int)response.StatusCode, response.ReasonPhrase, frozenlist);
+                    Trace.TraceError("{0} ({1}) {2}", (int)response.StatusCode, response.ReasonPhrase, response.Content.ReadAsStringAsync().Result);
                     throw new WebException(response.ReasonPhrase, WebExceptionStatus.ReceiveFailure);
                 }
+
+                // The body is deserialized as a list once the status is a success.
+                frozenlist = response.Content.ReadAsAsync<List<EventType>>().Result;
 
             }
             return frozenlist;
         }
         public string Version()
         {
-            string webSvcPath = Configuration.WebSvcPath;
-            if (string.IsNullOrWhiteSpace(webSvcPath))
-                webSvcPath = Default_WebSvc_Version;
+            string webSvcPath = Default_WebSvc_Version;
 
             string jsonString = string.Empty;
 

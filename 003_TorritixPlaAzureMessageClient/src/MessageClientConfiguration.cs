@@ -87,8 +87,8 @@ namespace Torritix.Pla.Azure.MessageClient
         }
 
         /// <summary>
-        /// WebSvcPath is not required, because each call falls back to its own default path when it
-        /// is empty.
+        /// WebSvcPath, the endpoint info path, is not required, because that call falls back to its
+        /// default path when it is empty; the other calls always take their own paths.
         /// </summary>
         public bool IsValidConfiguration
         {

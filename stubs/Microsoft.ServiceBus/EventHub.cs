@@ -58,5 +58,12 @@ namespace Microsoft.ServiceBus.Messaging
                 client.UploadData(string.Format("{0}{1}/publishers/{2}/messages", _endpoint, _entityPath, Uri.EscapeDataString(_publisher)), data.Body);
             }
         }
+
+        /// <summary>
+        /// Closes the sender. This stand-in opens a connection only for the length of each Send, so none is left to close.
+        /// </summary>
+        public void Close()
+        {
+        }
     }
 }

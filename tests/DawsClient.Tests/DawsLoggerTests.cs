@@ -75,6 +75,6 @@ public class DawsLoggerTests : IDisposable
         Assert.StartsWith("st=", header);
         Assert.Contains(";eula=1;", header);
         Assert.Contains(";pn=;", header);
-        Assert.EndsWith(";td=", header);
+        Assert.EndsWith(";td=0", header);
     }
 }

@@ -25,7 +25,8 @@ public class MessageClientTests : IDisposable
 
     private MessageClient NewClient(string secret = "SECRET")
     {
-        return new MessageClient(new MessageClientConfiguration { WebSvcEndPoint = _server.BaseUrl, ApiKey = "KEYCODE", SecretKey = secret, ServiceTag = "TAG1234" });
+        // The endpoint info path is set; the other calls keep their own.
+        return new MessageClient(new MessageClientConfiguration { WebSvcEndPoint = _server.BaseUrl, WebSvcPath = MessageClient.Default_WebSvc_GetEndpointInfo, ApiKey = "KEYCODE", SecretKey = secret, ServiceTag = "TAG1234" });
     }
 
     private int EndpointFetches

@@ -90,8 +90,16 @@ public class ServiceJobTests : ServiceTestBase
         OfferSurvey("0");
         string program = State.Default.SurveyExeFile;
 
-        // What UiOTBSWcfSession.NotificationClicked does when the tray's click arrives over the channel.
-        UiOTBSWcfSession.OnNotificationClicked(0);
+        // The tray's sessions over the channel, which Mono cannot open: one without the key is not heard.
+        Func<string, UiOTBSWcfSession> session = key =>
+        {
+            var ui = (UiOTBSWcfSession)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(UiOTBSWcfSession));
+            ui.Initialize(1, key);
+            return ui;
+        };
+        session("WRONG-KEY").NotificationClicked(0);
+        Assert.Empty(Records("/api/SurveyResults"));
+        session(k.WcfAuthKey).NotificationClicked(0);
 
         var results = Records("/api/SurveyResults").Single().Fields;
         Assert.Equal("1001", results["SurveyId"]);

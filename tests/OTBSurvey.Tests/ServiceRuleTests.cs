@@ -79,6 +79,13 @@ public class ServiceRuleTests : ServiceTestBase
         Assert.InRange(State.Default.SubmitLaterTimerStartTime, DateTime.Now.AddMinutes(-1), DateTime.Now);
         Assert.Empty(Records("/api/SurveyResults"));
 
+        // The survey's file went while the survey was started: the timer's run ends it, so polls check again.
+        string survey = State.Default.SurveyXmlFile;
+        File.Move(survey, survey + ".away");
+        Call("SubmitLaterTimerExpired", "timer");
+        Assert.False(State.Default.SurveyStarted);
+        File.Move(survey + ".away", survey);
+
         State.Default.SubmitLaterCount = 5;
         Controller.Instance.RunSurvey(State.Default.SurveyXmlFile);
         Assert.Equal("1001", Records("/api/SurveyResults").Single().Fields["SurveyId"]);
@@ -144,7 +151,14 @@ public class ServiceRuleTests : ServiceTestBase
         Assert.Equal(results, sent[0].Body);
         Assert.Equal("Ünïcode", sent[0].Fields["Answer"]);
         Assert.StartsWith("<?xml version=\"1.0\" encoding=\"utf-8\"?>", sent[1].Body);
-        Assert.Equal("?n?code", sent[1].Fields["Answer"]);
+        Assert.Equal("Ünïcode", sent[1].Fields["Answer"]);
+    }
+
+    [Fact]
+    public void RegisterRequest_KeepsQuotesAndBackslashesInItsValues()
+    {
+        string request = HttpHelper.buildJSonRequest(new System.Collections.Generic.List<string> { HttpHelper.buildJSonString("Model", "15\" \\ Pro") });
+        Assert.Equal("15\" \\ Pro", (string)Newtonsoft.Json.Linq.JObject.Parse(request)["Model"]);
     }
 
     [Fact]

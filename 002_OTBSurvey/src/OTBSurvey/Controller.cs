@@ -107,6 +107,7 @@ namespace OTBSurvey
                 {
                     // we missed the prompt user later timer so set it off
                     PromptUserForSurvey(State.Default.SurveyXmlFile);
+                    SetSurveyRequestTimer();
                 }
                 else
                 {
@@ -118,6 +119,7 @@ namespace OTBSurvey
                             // runsurvey will reset the save later timer.
                             RunSurvey(State.Default.SurveyXmlFile);
                         }
+                        SetSurveyRequestTimer();
                     }
                     else
                     {
@@ -297,6 +299,11 @@ namespace OTBSurvey
             Log.Debug("Controller.Dispose()");
             State.Default.Save();
 
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerChange;
+            if (_pollingTimer != null) _pollingTimer.Dispose();
+            if (_SubmitLaterTimer != null) _SubmitLaterTimer.Dispose();
+            if (_PromptUserLaterTimer != null) _PromptUserLaterTimer.Dispose();
+
             if (_host != null)
             {
                 if (CommunicationState.Opened == _host.State)
@@ -359,7 +366,7 @@ namespace OTBSurvey
                     {
                         State.Default.UTFSetting = "utf-8";
                         State.Default.Save();
-                        using (StreamWriter sw = new StreamWriter(tempXMLFile, false, System.Text.Encoding.ASCII))
+                        using (StreamWriter sw = new StreamWriter(tempXMLFile, false, System.Text.Encoding.UTF8))
                         {
                             sw.WriteLine(response);
                             sw.Close();
@@ -635,6 +642,8 @@ namespace OTBSurvey
 
             if (!File.Exists(tempXMLFile) || !File.Exists(State.Default.SurveyExeFile))
             {
+                State.Default.SurveyStarted = false;
+                State.Default.Save();
                 return; // exit as one of the survey files has been removed
             }
 
@@ -753,7 +762,7 @@ namespace OTBSurvey
                 {
                     if (File.Exists(State.Default.ResponseXmlfile))
                     {
-                        var readerResponse = XmlReader.Create(State.Default.ResponseXmlfile, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                        using var readerResponse = XmlReader.Create(State.Default.ResponseXmlfile, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
                         var docResponse = new XmlDocument();
                         docResponse.Load(readerResponse);
 
@@ -805,7 +814,7 @@ namespace OTBSurvey
                     {
                         try
                         {
-                            var readerSrvey = XmlReader.Create(State.Default.SurveyXmlFile, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                            using var readerSrvey = XmlReader.Create(State.Default.SurveyXmlFile, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
                             var docSurvey = new XmlDocument();
                             docSurvey.Load(readerSrvey);
 

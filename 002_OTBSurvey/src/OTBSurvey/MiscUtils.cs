@@ -196,11 +196,12 @@ namespace OTBSurvey
                     _manufacturerIsTorritix = true;
                 }
 
-                var searcher = new ManagementObjectSearcher("Select * FROM Win32_ComputerSystemProduct");
+                using var searcher = new ManagementObjectSearcher("Select * FROM Win32_ComputerSystemProduct");
+                using var rows = searcher.Get();
 
                 // Only the first row's Vendor value is used; a null Vendor throws here and is
                 // logged by the catch.
-                string manufacturer = searcher.Get().Cast<ManagementObject>()
+                string manufacturer = rows.Cast<ManagementObject>()
                     .Select(row => row["Vendor"].ToString()).FirstOrDefault();
 
                 if (!string.IsNullOrEmpty(manufacturer))

@@ -34,10 +34,9 @@ namespace OTBSurvey
 
                 if (!isBypassed)
                 {
-                    // When no proxy is set this can return the test URI itself, which callers then
-                    // treat as the proxy.
+                    // When no proxy is set this can return the test URI itself, which is no proxy.
                     var proxyUri = webProxyObject.GetProxy(someUriToTestWith);
-                    return proxyUri;
+                    return proxyUri == someUriToTestWith ? null : proxyUri;
                 }
             }
             catch (Exception ex)

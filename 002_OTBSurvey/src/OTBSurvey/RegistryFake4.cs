@@ -85,8 +85,8 @@ namespace OTBSurvey
             if (hkey == UIntPtr.Zero) return null;
 
             // A bare hive name with no subkey path gives null, and so does a path ending right
-            // after the backslash, which reaches RegOpenKeyEx as an empty path.
-            if (num == -1 || num == keyName.Length)
+            // after the backslash, which would reach RegOpenKeyEx as an empty path.
+            if (num == -1 || num == keyName.Length - 1)
             {
                 return null;
             }

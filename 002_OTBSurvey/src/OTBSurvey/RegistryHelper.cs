@@ -34,7 +34,7 @@ namespace OTBSurvey
                 using (var key = DefaultBaseKey.OpenSubKey(DefaultSubKey, true))
                 {
                     if (key == null)
-                        DefaultBaseKey.CreateSubKey(DefaultSubKey);
+                        DefaultBaseKey.CreateSubKey(DefaultSubKey)?.Dispose();
                 }
             }
             catch (Exception ex)
@@ -182,8 +182,11 @@ namespace OTBSurvey
 
                 if (subKey != null)
                 {
-                    object ret = subKey.GetValue(valueName);
-                    return ret;
+                    using (subKey)
+                    {
+                        object ret = subKey.GetValue(valueName);
+                        return ret;
+                    }
                 }
             }
             catch (Exception ex)

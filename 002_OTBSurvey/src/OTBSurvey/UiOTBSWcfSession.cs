@@ -9,8 +9,7 @@ using k = OTBSurveyWebClient.Constants;
 namespace OTBSurvey
 {
     /// <summary>
-    /// One instance per WCF session, and the static Clients list tracks every connected UI. The
-    /// list is read without the lock in Initialize.
+    /// One instance per WCF session, and the static Clients list tracks every connected UI.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerSession)]
     sealed class UiOTBSWcfSession : IOTBSWcfSession, IDisposable
@@ -78,21 +77,24 @@ namespace OTBSurvey
             Key = key;
             if (key == k.WcfAuthKey)
             {
-                if (Clients.Count > 1 && key == k.WcfAuthKey)
+                lock (ClientsSync)
                 {
-                    try
+                    if (Clients.Count > 1 && key == k.WcfAuthKey)
                     {
-                        while (Clients.Count > 1)
+                        try
                         {
-                            // Dispose removes the item from the list, which is what ends this
-                            // loop; if that removal ever stopped happening the loop would never
-                            // end.
-                            Clients[0].Dispose();
+                            while (Clients.Count > 1)
+                            {
+                                // Dispose removes the item from the list, which is what ends this
+                                // loop; if that removal ever stopped happening the loop would never
+                                // end.
+                                Clients[0].Dispose();
+                            }
                         }
-                    }
-                    catch (Exception e)
-                    {
-                        Log.ErrorFormat("Failed to close attached UI with error: {0}", e.Message);
+                        catch (Exception e)
+                        {
+                            Log.ErrorFormat("Failed to close attached UI with error: {0}", e.Message);
+                        }
                     }
                 }
             }
@@ -105,7 +107,8 @@ namespace OTBSurvey
 
         public void NotificationClicked(int exitCode)
         {
-            if (OnNotificationClicked != null)
+            // Only a session that initialized with the key reaches the service.
+            if (OnNotificationClicked != null && Key == k.WcfAuthKey)
                 OnNotificationClicked(exitCode);
         }
 

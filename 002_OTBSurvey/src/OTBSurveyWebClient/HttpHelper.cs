@@ -27,7 +27,7 @@ namespace OTBSurveyWebClient
             {
                 return null;
             }
-            return "\"" + tag + "\":" + "\"" + value + "\"";
+            return "\"" + tag + "\":" + Newtonsoft.Json.JsonConvert.ToString(value);
         }
 
         public static string buildJSonRequest(List<string> queryStringParameters)

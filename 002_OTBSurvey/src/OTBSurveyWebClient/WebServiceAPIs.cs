@@ -126,11 +126,10 @@ namespace OTBSurveyWebClient
                         {"Dpi", DeviceInfo.GetDPI()},
                         {"BiosId", DeviceInfo.GetBiosInformation()},
                     };
-                    // If res is null this line throws, so the outer catch logs the exception and
-                    // the failure event is never sent.
+                    // With no response at all the exit code is 0.
                     var additionalMetrics = new Dictionary<string, double>
                     {
-                        {"ExitCode", (int)res.StatusCode}
+                        {"ExitCode", res != null ? (int)res.StatusCode : 0}
                     };
 
                     AppInsights.LogAppInsightsTrackEvent("SurveyRegisterFailed", additionalProps, additionalMetrics);
@@ -224,10 +223,10 @@ namespace OTBSurveyWebClient
                         {"ServiceTag", DeviceInfo.GetServiceTag()},
                         {"AppVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString()}
                     };
-                    // A null res throws here; the outer catch logs it and the method returns "".
+                    // With no response at all the exit code is 0.
                     var additionalMetrics = new Dictionary<string, double>
                     {
-                        {"ExitCode", (int)res.StatusCode}
+                        {"ExitCode", res != null ? (int)res.StatusCode : 0}
                     };
 
                     AppInsights.LogAppInsightsTrackEvent("SurveyAppConfigFailed", additionalProps, additionalMetrics);
@@ -442,6 +441,8 @@ namespace OTBSurveyWebClient
                     {
                         res = WebUtils.sendWebRequest(EventType.SurveyResults, "POST", "XML", xmlDoc.InnerXml);
                     }, $"Sending web request {EventType.SurveyResults}");
+                    // Closed when this block ends, also when a clean-up step below throws.
+                    using var response = res;
 
                     try
                     {

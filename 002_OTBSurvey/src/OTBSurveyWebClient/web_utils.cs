@@ -59,7 +59,7 @@ namespace OTBSurveyWebClient
                 {
                     // UTF-16 bytes are sent only for SurveyResults when UTFSetting is "utf-16".
                     // Every other body has its encoding declaration rewritten to utf-8 and is sent
-                    // as ASCII, so non-ASCII characters become '?'.
+                    // as UTF-8.
                     Byte[] bytes = Encoding.Unicode.GetBytes(httpRequest.ToString());
                     if (eventType == EventType.SurveyResults && OTBSurvey.State.Default.UTFSetting == "utf-16")
                     {
@@ -69,7 +69,7 @@ namespace OTBSurveyWebClient
                     {
                         var inString = httpRequest.ToString().Replace("utf-16", "utf-8");
                         inString = inString.Replace("UTF-16", "utf-8");
-                        bytes = Encoding.ASCII.GetBytes(inString);
+                        bytes = Encoding.UTF8.GetBytes(inString);
                     }
                     // ContentLength must match the byte count written, so it is set from the final
                     // array.
@@ -86,6 +86,7 @@ namespace OTBSurveyWebClient
             catch (WebException ex)
             {
                 Log.Error("Web Exception logging event.", ex);
+                if (ex.Response != null) ex.Response.Close();
             }
             catch (Exception ex)
             {
@@ -158,13 +159,14 @@ namespace OTBSurveyWebClient
             request.Headers.Add(Constants.OTBSEventDateTimeHeaderName, timestamp);
             request.Headers.Add(Constants.OTBSHmacHeaderName, hmac);
 
-            // A proxy is set only when the system proxy does not bypass the base URL, and it
-            // authenticates with the service account's default credentials.
+            // A proxy is set only when the system proxy does not bypass the base URL and names
+            // another address than the URL itself, and it authenticates with the service
+            // account's default credentials.
             IWebProxy proxy = WebRequest.GetSystemWebProxy();
             bool bypassURL = proxy.IsBypassed(new Uri(baseUrl));
-            if (!bypassURL)
+            var uri = proxy.GetProxy(new Uri(baseUrl));
+            if (!bypassURL && uri != new Uri(baseUrl))
             {
-                var uri = proxy.GetProxy(new Uri(baseUrl));
                 var yourProxy = new WebProxy(uri);
                 yourProxy.Credentials = CredentialCache.DefaultCredentials;
                 request.Proxy = yourProxy;
@@ -639,11 +641,18 @@ namespace OTBSurveyWebClient
                         SYSTEMTIME lastBootUpTime = new SYSTEMTIME();
                         int sizeOfStruct = System.Runtime.InteropServices.Marshal.SizeOf(lastBootUpTime);
                         IntPtr ptrReadData = System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeOfStruct);
-                        // Copies the first 16 bytes, so a shorter value throws and leaves the
-                        // cache empty. The HGlobal block is never freed.
-                        System.Runtime.InteropServices.Marshal.Copy(value, 0, ptrReadData, sizeOfStruct);
+                        try
+                        {
+                            // Copies the first 16 bytes, so a shorter value throws and leaves the
+                            // cache empty. The HGlobal block is freed either way.
+                            System.Runtime.InteropServices.Marshal.Copy(value, 0, ptrReadData, sizeOfStruct);
 
-                        lastBootUpTime = (SYSTEMTIME)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrReadData, lastBootUpTime.GetType());
+                            lastBootUpTime = (SYSTEMTIME)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrReadData, lastBootUpTime.GetType());
+                        }
+                        finally
+                        {
+                            System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrReadData);
+                        }
                         _ocd = lastBootUpTime.Year + "-" + lastBootUpTime.Month + "-" + lastBootUpTime.Day;
                     }
                     else
