@@ -22,7 +22,12 @@ public class DawsLoggerTests : IDisposable
 
     public void Dispose()
     {
-        Registry.SetValue(SettingsKey, "Debug_UseTestServerDaws", 0);
+        // Written to the machine's registry now: Mono saves it later, if the test host lives on.
+        using (var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Torritix\Torritix Customer Connect"))
+        {
+            key.SetValue("Debug_UseTestServerDaws", 0);
+            key.Flush();
+        }
         _server.Dispose();
     }
 

@@ -45,6 +45,8 @@ public abstract class ServiceTestBase
         _firstRecord = Server.Records.Count;
         Server.Settings["clientVersion"] = "1.0.0.0";
         Server.Settings["surveyEncoding"] = "utf-16";
+        // The DAWS client's tests may leave its test server switch on in the machine's registry.
+        Registry.SetValue(SettingsKey, "Debug_UseTestServerDaws", 0);
         Registry.SetValue(SettingsKey, "DawsServerUrl", Server.BaseUrl + "Action/LogEvent");
         Registry.SetValue(SettingsKey, k.ConfigKey.WebApiUrl, Server.BaseUrl + "api/");
         Registry.SetValue(SettingsKey, k.ConfigKey.PlatinumWebSvcEndPoint, Server.BaseUrl);
