@@ -11,7 +11,7 @@ export TORRITIX_SERVICE_TAG=${TORRITIX_SERVICE_TAG:-ABC1234}
 # Each device (service tag) has its own copy of the built service, and so its own state and log.
 SERVICE=$PWD/run/$TORRITIX_SERVICE_TAG
 mkdir -p "$SERVICE"
-cp -r 002_OTBSurvey/bin/Debug/net48/. stubs/OTBSTray/bin/Debug/net48/OTBSTray.exe "$SERVICE/"
+cp -r OTBSurvey/bin/Debug/net48/. stubs/OTBSTray/bin/Debug/net48/OTBSTray.exe "$SERVICE/"
 
 csharp -e "var key = @\"HKEY_LOCAL_MACHINE\\SOFTWARE\\Torritix\\Torritix Customer Connect\";
 Microsoft.Win32.Registry.SetValue(key, \"DawsServerUrl\", \"http://127.0.0.1:$PORT/Action/LogEvent\");
