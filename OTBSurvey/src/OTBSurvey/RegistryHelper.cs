@@ -176,9 +176,9 @@ namespace OTBSurvey
         {
             try
             {
-                RegistryKey subKey = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry64, false);
+                RegistryKey subKey = RegistryViewHelper.GetKeyFromKeyName(key, RegistryViewHelper.RegistryView.Registry64, false);
                 if (subKey == null)
-                    subKey = RegistryFake4.GetKeyFromKeyName(key, RegistryFake4.RegistryView.Registry32, false);
+                    subKey = RegistryViewHelper.GetKeyFromKeyName(key, RegistryViewHelper.RegistryView.Registry32, false);
 
                 if (subKey != null)
                 {

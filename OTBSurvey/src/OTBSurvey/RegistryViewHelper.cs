@@ -9,7 +9,7 @@ namespace OTBSurvey
     /// <summary>
     /// Opens a registry key in an explicit 32- or 64-bit view through RegOpenKeyEx.
     /// </summary>
-    public class RegistryFake4
+    public class RegistryViewHelper
     {
         /// <summary>
         /// Enables a 32-bit application to select either 32-bit or 64-bit view from the registry
