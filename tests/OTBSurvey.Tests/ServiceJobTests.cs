@@ -5,7 +5,7 @@ using System.Xml;
 using OTBSurvey;
 using Xunit;
 using Record = StandInServer.Record;
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 /// <summary>
 /// The service's jobs, each from where its start, its timers or its UI channel call the Controller.
@@ -18,12 +18,12 @@ public class ServiceJobTests : ServiceTestBase
         Assert.True(Program.Start());
 
         var started = WaitFor(r => r.Kind == "DAWS" && r.Fields["eventTypeName"] == "SystemStatus_ServiceStarted");
-        Assert.Equal(k.DawsApiKey, started.Fields["X-Torritix-DawsApiKey"]);
+        Assert.Equal(ApplicationConstants.DawsApiKey, started.Fields["X-Torritix-DawsApiKey"]);
         WaitFor(r => r.Kind == "AppInsights" && r.Fields["name"] == "ServiceStarted");
         Assert.Equal(ServiceTag, WaitFor(r => r.Path == "/api/GetEndpointInfo").Fields["ServiceTag"]);
         var message = WaitFor(r => r.Kind == "EventHub");
         Assert.Contains("{\"Name\":\"EventTypeId\",\"Value\":\"8\"}", message.Body);
-        Assert.True(File.Exists(Path.Combine(k.File.AppDataUnlockedPath, "DPI.txt")));
+        Assert.True(File.Exists(Path.Combine(ApplicationConstants.File.AppDataUnlockedPath, "DPI.txt")));
     }
 
     [Fact]
@@ -33,7 +33,7 @@ public class ServiceJobTests : ServiceTestBase
         Call("SurveyRequestTimerExpired", "poll");
 
         Assert.Equal(720, State.Default.SurveyCheckInterval);
-        Assert.Equal(3, File.ReadAllLines(Path.Combine(k.File.AppDataUnlockedPath, "DPI.txt")).Length);
+        Assert.Equal(3, File.ReadAllLines(Path.Combine(ApplicationConstants.File.AppDataUnlockedPath, "DPI.txt")).Length);
         Assert.True(State.Default.WebServiceCheckIn);
         var registered = Records("/api/RegisterSystem").Single();
         Assert.Equal(ServiceTag, registered.Fields["ServiceTag"]);
@@ -46,7 +46,7 @@ public class ServiceJobTests : ServiceTestBase
     public void Upgrade_DownloadsAndStartsTheInstallerAndGoesNoFurther()
     {
         Server.Settings["clientVersion"] = "9.0.0.0";
-        string log = Path.Combine(k.File.AppDataPath, "installer.log");
+        string log = Path.Combine(ApplicationConstants.File.AppDataPath, "installer.log");
         File.Delete(log);
 
         // Stopping the service through ServiceController is not implemented under Mono.
@@ -99,7 +99,7 @@ public class ServiceJobTests : ServiceTestBase
         };
         session("WRONG-KEY").NotificationClicked(0);
         Assert.Empty(Records("/api/SurveyResults"));
-        session(k.WcfAuthKey).NotificationClicked(0);
+        session(ApplicationConstants.WcfAuthKey).NotificationClicked(0);
 
         var results = Records("/api/SurveyResults").Single().Fields;
         Assert.Equal("1001", results["SurveyId"]);

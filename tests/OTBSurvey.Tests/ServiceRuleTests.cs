@@ -8,7 +8,7 @@ using Microsoft.Win32;
 using OTBSurvey;
 using OTBSurveyWebClient;
 using Xunit;
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 /// <summary>
 /// The rules that the service's jobs rest on.
@@ -38,7 +38,7 @@ public class ServiceRuleTests : ServiceTestBase
         string url = Server.BaseUrl + "files/en_ReviewGuidelines.rtf";
         string first = FileUtils.DownloadToTempFile(url, "_rule.rtf", false);
         string second = FileUtils.DownloadToTempFile(url, "_rule.rtf", false);
-        Assert.StartsWith(k.File.AppDataPath, first);
+        Assert.StartsWith(ApplicationConstants.File.AppDataPath, first);
         Assert.StartsWith("{\\rtf1", File.ReadAllText(second));
 
         string third = FileUtils.DownloadToTempFile(url, "_rule.rtf", true);
@@ -47,7 +47,7 @@ public class ServiceRuleTests : ServiceTestBase
 
         Assert.Equal("", FileUtils.DownloadToTempFile(Server.BaseUrl + "files/missing.rtf", "_rule.rtf", false));
         FileUtils.CleanOldTempFiles("_rule.rtf");
-        Assert.Empty(Directory.GetFiles(k.File.AppDataPath, "*_rule.rtf"));
+        Assert.Empty(Directory.GetFiles(ApplicationConstants.File.AppDataPath, "*_rule.rtf"));
     }
 
     [Fact]
@@ -61,7 +61,7 @@ public class ServiceRuleTests : ServiceTestBase
 
         State.Default.SubmitLaterCount = 2;
         Environment.SetEnvironmentVariable("TORRITIX_TRAY_ANSWER", "1");
-        Controller.Instance.PromptUserForSurvey(Path.Combine(k.File.AppDataPath, "none" + k.File.SurveyXMLFileName));
+        Controller.Instance.PromptUserForSurvey(Path.Combine(ApplicationConstants.File.AppDataPath, "none" + ApplicationConstants.File.SurveyXMLFileName));
         Assert.Equal("0", Records("/api/SurveyResults").Last().Fields["OptOut"]);
         Assert.Equal(0, State.Default.SubmitLaterCount);
         Assert.Equal(DateTime.MinValue, State.Default.PromptUserLaterTimerStartTime);
@@ -113,7 +113,7 @@ public class ServiceRuleTests : ServiceTestBase
     [Fact]
     public void DefaultResponse_TakesItsSurveyIdFromTheResults_ElseTheSurvey_ElseZero()
     {
-        string surveyFile = Path.Combine(k.File.AppDataPath, "rule" + k.File.SurveyXMLFileName);
+        string surveyFile = Path.Combine(ApplicationConstants.File.AppDataPath, "rule" + ApplicationConstants.File.SurveyXMLFileName);
         File.WriteAllText(surveyFile, "<Survey Id=\"55\"><Assets /></Survey>");
         File.WriteAllText(ResultsFile, "<SurveyResult><SurveyId>77</SurveyId><SurveyUserStart>S</SurveyUserStart><SurveyUserEnd>E</SurveyUserEnd></SurveyResult>");
         State.Default.ResponseXmlfile = ResultsFile;
@@ -166,7 +166,7 @@ public class ServiceRuleTests : ServiceTestBase
     {
         Func<string, HttpStatusCode> get = secret =>
         {
-            var request = WebUtils.CreateRequest(Server.BaseUrl + "api/AppConfig", "GET", "XML", "?serviceTag=" + ServiceTag, k.OTBSApiKey, secret);
+            var request = WebUtils.CreateRequest(Server.BaseUrl + "api/AppConfig", "GET", "XML", "?serviceTag=" + ServiceTag, ApplicationConstants.OTBSApiKey, secret);
             try
             {
                 using (var response = (HttpWebResponse)request.GetResponse()) return response.StatusCode;
@@ -177,7 +177,7 @@ public class ServiceRuleTests : ServiceTestBase
             }
         };
 
-        Assert.Equal(HttpStatusCode.OK, get(k.OTBSSK.ToLowerInvariant()));
+        Assert.Equal(HttpStatusCode.OK, get(ApplicationConstants.OTBSSecretKey.ToLowerInvariant()));
         Assert.Equal(HttpStatusCode.Unauthorized, get("ANOTHER-SECRET"));
     }
 
@@ -197,9 +197,9 @@ public class ServiceRuleTests : ServiceTestBase
         Assert.True(log());
         Assert.Equal(ServiceTag, OTBSurveyWebClient.DeviceInfo.GetServiceTag());
 
-        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Torritix\Torritix Customer Connect", k.ConfigKey.LogEventsToDaws, 0);
+        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Torritix\Torritix Customer Connect", ApplicationConstants.ConfigKey.LogEventsToDaws, 0);
         Assert.False(log());
-        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Torritix\Torritix Customer Connect", k.ConfigKey.LogEventsToDaws, 1);
+        Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Torritix\Torritix Customer Connect", ApplicationConstants.ConfigKey.LogEventsToDaws, 1);
         Environment.SetEnvironmentVariable("TORRITIX_SERVICE_TAG", null);
         Assert.False(log());
 

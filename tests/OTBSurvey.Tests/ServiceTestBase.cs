@@ -9,7 +9,7 @@ using System.Threading;
 using Microsoft.Win32;
 using OTBSurvey;
 using StandInServer;
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 /// <summary>
 /// Points the service at one stand-in server for the test process (Application Insights reads
@@ -32,8 +32,8 @@ public abstract class ServiceTestBase
 
         Server = new StandIn(new Dictionary<string, string>
         {
-            { "port", "0" }, { "dawsSecret", k.DSK }, { "otbsApiKey", k.OTBSApiKey }, { "otbsSecret", k.OTBSSK },
-            { "platinumApiKey", k.PlatinumApiKeyCode }, { "platinumSecret", k.PlatinumSecretKey }, { "tokenSeconds", "3600" },
+            { "port", "0" }, { "dawsSecret", ApplicationConstants.DawsSecretKey }, { "otbsApiKey", ApplicationConstants.OTBSApiKey }, { "otbsSecret", ApplicationConstants.OTBSSecretKey },
+            { "platinumApiKey", ApplicationConstants.PlatinumApiKeyCode }, { "platinumSecret", ApplicationConstants.PlatinumSecretKey }, { "tokenSeconds", "3600" },
             { "checkInterval", "720" }, { "files", "data;." }
         }).Start();
         Environment.SetEnvironmentVariable("APPLICATIONINSIGHTS_CONNECTION_STRING", "InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=" + Server.BaseUrl);
@@ -48,13 +48,13 @@ public abstract class ServiceTestBase
         // The DAWS client's tests may leave its test server switch on in the machine's registry.
         Registry.SetValue(SettingsKey, "Debug_UseTestServerDaws", 0);
         Registry.SetValue(SettingsKey, "DawsServerUrl", Server.BaseUrl + "Action/LogEvent");
-        Registry.SetValue(SettingsKey, k.ConfigKey.WebApiUrl, Server.BaseUrl + "api/");
-        Registry.SetValue(SettingsKey, k.ConfigKey.PlatinumWebSvcEndPoint, Server.BaseUrl);
-        Registry.SetValue(SettingsKey, k.ConfigKey.LogEventsToDaws, 1);
+        Registry.SetValue(SettingsKey, ApplicationConstants.ConfigKey.WebApiUrl, Server.BaseUrl + "api/");
+        Registry.SetValue(SettingsKey, ApplicationConstants.ConfigKey.PlatinumWebSvcEndPoint, Server.BaseUrl);
+        Registry.SetValue(SettingsKey, ApplicationConstants.ConfigKey.LogEventsToDaws, 1);
         Environment.SetEnvironmentVariable("TORRITIX_SERVICE_TAG", ServiceTag);
         Environment.SetEnvironmentVariable("TORRITIX_TRAY_ANSWER", "2");
         Environment.SetEnvironmentVariable("TORRITIX_SURVEY_EXIT", "0");
-        Directory.CreateDirectory(k.File.AppDataUnlockedPath);
+        Directory.CreateDirectory(ApplicationConstants.File.AppDataUnlockedPath);
         File.Delete(ResultsFile);
 
         foreach (SettingsProperty property in State.Default.Properties)
@@ -66,7 +66,7 @@ public abstract class ServiceTestBase
 
     protected static string ResultsFile
     {
-        get { return Path.Combine(k.File.AppDataUnlockedPath, "OTBSResults.XML"); }
+        get { return Path.Combine(ApplicationConstants.File.AppDataUnlockedPath, "OTBSResults.XML"); }
     }
 
     /// <summary>

@@ -11,7 +11,7 @@ using System.Xml;
 using System.Text;
 using System.Globalization;
 
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 using System.Collections.Generic;
 
 namespace OTBSurvey
@@ -51,24 +51,24 @@ namespace OTBSurvey
                 // delete any old flag files for the tray app
                 try
                 {
-                    File.Delete(Path.Combine(k.File.AppDataUnlockedPath, "DPI.txt"));
+                    File.Delete(Path.Combine(ApplicationConstants.File.AppDataUnlockedPath, "DPI.txt"));
                 }
                 catch { }
 
                 // start tray app process
-                String trayCmdExe = k.File.AppPath + k.File.TrayAppExe;
+                String trayCmdExe = ApplicationConstants.File.AppPath + ApplicationConstants.File.TrayAppExe;
                 int trayExitCode;
                 runProgram(trayCmdExe, "DPI", out trayExitCode);
 
                 // log to App Inights we've been started
                 Core.AppInsights.LogAppInsightsServiceStarted();
 
-                RegistryHelper.SaveSetting(k.ConfigKey.LogEventsToDaws, 1);
+                RegistryHelper.SaveSetting(ApplicationConstants.ConfigKey.LogEventsToDaws, 1);
                 MiscUtils.LogEventToDaws(new DawsClient.Event { EventType = DawsClient.EventType.SystemStatus_ServiceStarted }, true);
 
                 UiOTBSWcfSession.OnNotificationClicked += new UiOTBSWcfSession.NotificationClickedDelegate(this.NotificationClicked);
 
-                _host = new ServiceHost(typeof(UiOTBSWcfSession), new Uri(String.Format("{0}{1}", k.WinSvcPipeBaseUri, k.WinSvcPipeName)));
+                _host = new ServiceHost(typeof(UiOTBSWcfSession), new Uri(String.Format("{0}{1}", ApplicationConstants.WinSvcPipeBaseUri, ApplicationConstants.WinSvcPipeName)));
 
                 ReliableSessionBindingElement reliableSession = new ReliableSessionBindingElement { Ordered = true, InactivityTimeout = TimeSpan.MaxValue};
 
@@ -80,7 +80,7 @@ namespace OTBSurvey
                 _host.AddServiceEndpoint(
                     typeof(IOTBSWcfSession),
                     binding,
-                    k.WinSvcEndpointName);
+                    ApplicationConstants.WinSvcEndpointName);
 
                 try
                 {
@@ -193,21 +193,21 @@ namespace OTBSurvey
             }
             try
             {
-                File.Delete(Path.Combine(k.File.AppDataUnlockedPath, "DPI.txt"));
+                File.Delete(Path.Combine(ApplicationConstants.File.AppDataUnlockedPath, "DPI.txt"));
             }
             catch { }
-            String trayCmdExe = k.File.AppPath + k.File.TrayAppExe;
+            String trayCmdExe = ApplicationConstants.File.AppPath + ApplicationConstants.File.TrayAppExe;
             int trayExitCode;
             runProgram(trayCmdExe, "DPI", out trayExitCode);
 
             if (!State.Default.WebServiceCheckIn)
             {
                 // copy over the libraries needed to the user space
-                if (File.Exists(Path.Combine(k.File.AppDataPath, "Telerik.Windows.Controls.dll")) == false)
+                if (File.Exists(Path.Combine(ApplicationConstants.File.AppDataPath, "Telerik.Windows.Controls.dll")) == false)
                 {
                     try
                     {
-                        File.Copy(Path.Combine(k.File.AppPath, "Telerik.Windows.Controls.dll"), Path.Combine(k.File.AppDataPath, "Telerik.Windows.Controls.dll"));
+                        File.Copy(Path.Combine(ApplicationConstants.File.AppPath, "Telerik.Windows.Controls.dll"), Path.Combine(ApplicationConstants.File.AppDataPath, "Telerik.Windows.Controls.dll"));
                     }
                     catch (Exception ex)
                     {
@@ -215,11 +215,11 @@ namespace OTBSurvey
                     }
                 }
 
-                if (File.Exists(Path.Combine(k.File.AppDataPath, "DawsClient.dll")) == false)
+                if (File.Exists(Path.Combine(ApplicationConstants.File.AppDataPath, "DawsClient.dll")) == false)
                 {
                     try
                     {
-                        File.Copy(Path.Combine(k.File.AppPath, "DawsClient.dll"), Path.Combine(k.File.AppDataPath, "DawsClient.dll"));
+                        File.Copy(Path.Combine(ApplicationConstants.File.AppPath, "DawsClient.dll"), Path.Combine(ApplicationConstants.File.AppDataPath, "DawsClient.dll"));
                     }
                     catch (Exception ex)
                     {
@@ -227,11 +227,11 @@ namespace OTBSurvey
                     }
                 }
 
-                if (File.Exists(Path.Combine(k.File.AppDataPath, "Microsoft.ApplicationInsights.dll")) == false)
+                if (File.Exists(Path.Combine(ApplicationConstants.File.AppDataPath, "Microsoft.ApplicationInsights.dll")) == false)
                 {
                     try
                     {
-                        File.Copy(Path.Combine(k.File.AppPath, "Microsoft.ApplicationInsights.dll"), Path.Combine(k.File.AppDataPath, "Microsoft.ApplicationInsights.dll"));
+                        File.Copy(Path.Combine(ApplicationConstants.File.AppPath, "Microsoft.ApplicationInsights.dll"), Path.Combine(ApplicationConstants.File.AppDataPath, "Microsoft.ApplicationInsights.dll"));
                     }
                     catch (Exception ex)
                     {
@@ -239,22 +239,22 @@ namespace OTBSurvey
                     }
                 }
 
-                if (File.Exists(Path.Combine(k.File.AppDataPath, "Microsoft.ApplicationInsights.xml")) == false)
+                if (File.Exists(Path.Combine(ApplicationConstants.File.AppDataPath, "Microsoft.ApplicationInsights.xml")) == false)
                 {
                     try
                     {
-                        File.Copy(Path.Combine(k.File.AppPath, "Microsoft.ApplicationInsights.xml"), Path.Combine(k.File.AppDataPath, "Microsoft.ApplicationInsights.xml"));
+                        File.Copy(Path.Combine(ApplicationConstants.File.AppPath, "Microsoft.ApplicationInsights.xml"), Path.Combine(ApplicationConstants.File.AppDataPath, "Microsoft.ApplicationInsights.xml"));
                     }
                     catch (Exception ex)
                     {
                         Log.ErrorFormat("Exception trying to copy Microsoft.ApplicationInsights.xml file: {0}", ex.Message);
                     }
                 }
-                if (File.Exists(Path.Combine(k.File.AppDataPath, "Torritix.Pla.Azure.MessageClient.dll")) == false)
+                if (File.Exists(Path.Combine(ApplicationConstants.File.AppDataPath, "Torritix.Pla.Azure.MessageClient.dll")) == false)
                 {
                     try
                     {
-                        File.Copy(Path.Combine(k.File.AppPath, "Torritix.Pla.Azure.MessageClient.dll"), Path.Combine(k.File.AppDataPath, "Torritix.Pla.Azure.MessageClient.dll"));
+                        File.Copy(Path.Combine(ApplicationConstants.File.AppPath, "Torritix.Pla.Azure.MessageClient.dll"), Path.Combine(ApplicationConstants.File.AppDataPath, "Torritix.Pla.Azure.MessageClient.dll"));
                     }
                     catch (Exception ex)
                     {
@@ -262,11 +262,11 @@ namespace OTBSurvey
                     }
                 }
 
-                if (File.Exists(Path.Combine(k.File.AppDataPath, "Torritix.Pla.Common.dll")) == false)
+                if (File.Exists(Path.Combine(ApplicationConstants.File.AppDataPath, "Torritix.Pla.Common.dll")) == false)
                 {
                     try
                     {
-                        File.Copy(Path.Combine(k.File.AppPath, "Torritix.Pla.Common.dll"), Path.Combine(k.File.AppDataPath, "Torritix.Pla.Common.dll"));
+                        File.Copy(Path.Combine(ApplicationConstants.File.AppPath, "Torritix.Pla.Common.dll"), Path.Combine(ApplicationConstants.File.AppDataPath, "Torritix.Pla.Common.dll"));
                     }
                     catch (Exception ex)
                     {
@@ -324,11 +324,11 @@ namespace OTBSurvey
         {
             string response;
             response = OTBSurveyWebClient.WebServiceAPIs.SurveyRequest();
-            using (RegistryKey thisAppKey = Registry.LocalMachine.OpenSubKey(String.Format("SOFTWARE\\{0}\\{1}", k.SystemKeyBase, k.ClientProductDisplayName)))
+            using (RegistryKey thisAppKey = Registry.LocalMachine.OpenSubKey(String.Format("SOFTWARE\\{0}\\{1}", ApplicationConstants.SystemKeyBase, ApplicationConstants.ClientProductDisplayName)))
             {
-                if (thisAppKey != null && (Int32)thisAppKey.GetValue(k.ConfigKey.Debug_UseLocalResponseXMLFile, (Int32)0) == 1)
+                if (thisAppKey != null && (Int32)thisAppKey.GetValue(ApplicationConstants.ConfigKey.Debug_UseLocalResponseXMLFile, (Int32)0) == 1)
                 {
-                    string thisAppPath = k.File.AppPath + "OTBSXml.xml";
+                    string thisAppPath = ApplicationConstants.File.AppPath + "OTBSXml.xml";
                     StreamReader sr1 = new StreamReader(thisAppPath);
                     response = sr1.ReadToEnd();
                     sr1.Close();
@@ -351,14 +351,14 @@ namespace OTBSurvey
                     try
                     {
                         Log.Debug("Cleaning up old temp files ending with _TorritixOTBS.xml");
-                        FileUtils.CleanOldTempFiles(k.File.SurveyXMLFileName);
+                        FileUtils.CleanOldTempFiles(ApplicationConstants.File.SurveyXMLFileName);
                     }
                     catch (Exception)
                     {
                         Log.Error("Error cleaning up old temp files");
                     }
                         
-                    string tempXMLFile = Path.Combine(k.File.AppDataPath, Guid.NewGuid() + k.File.SurveyXMLFileName);
+                    string tempXMLFile = Path.Combine(ApplicationConstants.File.AppDataPath, Guid.NewGuid() + ApplicationConstants.File.SurveyXMLFileName);
 
                     string encoding = response.Substring(response.IndexOf("encoding") + 10, 5);
 
@@ -424,13 +424,13 @@ namespace OTBSurvey
                         // Download survey xaml file
                         if (surveyWPFURL != "")
                         {
-                            using (RegistryKey thisAppKey = Registry.LocalMachine.OpenSubKey(String.Format("SOFTWARE\\{0}\\{1}", k.SystemKeyBase, k.ClientProductDisplayName)))
+                            using (RegistryKey thisAppKey = Registry.LocalMachine.OpenSubKey(String.Format("SOFTWARE\\{0}\\{1}", ApplicationConstants.SystemKeyBase, ApplicationConstants.ClientProductDisplayName)))
                             {
                                 if (thisAppKey != null)
                                 {
-                                    if ((Int32)thisAppKey.GetValue(k.ConfigKey.Debug_UseDebugCode, (Int32)0) == 1)
+                                    if ((Int32)thisAppKey.GetValue(ApplicationConstants.ConfigKey.Debug_UseDebugCode, (Int32)0) == 1)
                                     {
-                                        ffn = k.File.AppPath + "OTBSurveyFrame.exe";
+                                        ffn = ApplicationConstants.File.AppPath + "OTBSurveyFrame.exe";
                                     }
                                     else
                                     {
@@ -441,7 +441,7 @@ namespace OTBSurvey
                                             Log.InfoFormat("Attempting to read survey Exe file: {0}", surveyWPFURL);
                                             MiscUtils.LogEventToDaws(new DawsClient.Event { EventType = DawsClient.EventType.Interaction_FileDownload, Url = surveyWPFURL, EventTrackingCode = eventTrackingCode }, true);
 
-                                            ffn = FileUtils.DownloadToTempFile(surveyWPFURL, k.File.SurveyExeFileName, true);
+                                            ffn = FileUtils.DownloadToTempFile(surveyWPFURL, ApplicationConstants.File.SurveyExeFileName, true);
 
                                             if (ffn == "")
                                             {
@@ -471,7 +471,7 @@ namespace OTBSurvey
                                             MiscUtils.LogEventToDaws(new DawsClient.Event { EventType = DawsClient.EventType.Interaction_FileDownload, Url = surveyRTF, EventTrackingCode = eventTrackingCode }, true);
                                             Log.InfoFormat("Attempting to read survey RTF file: {0}", surveyRTF);
 
-                                            rtf = FileUtils.DownloadToTempFile(surveyRTF, k.File.SurveyRtfFileName, false);
+                                            rtf = FileUtils.DownloadToTempFile(surveyRTF, ApplicationConstants.File.SurveyRtfFileName, false);
 
                                             if (rtf == "")
                                             {
@@ -561,7 +561,7 @@ namespace OTBSurvey
 
             State.Default.SurveyXmlFile = tempXMLFile;
 
-            String trayCmdExe = k.File.AppPath + k.File.TrayAppExe;
+            String trayCmdExe = ApplicationConstants.File.AppPath + ApplicationConstants.File.TrayAppExe;
             runProgram(trayCmdExe, tempXMLFile, out trayExitCode);
 
             Log.DebugFormat("Systray return code: {0}", trayExitCode);
@@ -846,7 +846,7 @@ namespace OTBSurvey
 
                 FileUtils.CleanOldTempFiles("_OTBSurvey.xml");
 
-                surveyResponseXmlFile = Path.Combine(k.File.AppDataPath, Guid.NewGuid() + "_OTBSurvey.xml");
+                surveyResponseXmlFile = Path.Combine(ApplicationConstants.File.AppDataPath, Guid.NewGuid() + "_OTBSurvey.xml");
 
                 Log.DebugFormat("Creating default response file: {0}", surveyResponseXmlFile);
 
@@ -892,7 +892,7 @@ namespace OTBSurvey
                 {
                     FileName = installCommandExe,
                     Arguments = finalArgs,
-                    WorkingDirectory = k.File.AppDataPath
+                    WorkingDirectory = ApplicationConstants.File.AppDataPath
                 };
 
                 Log.InfoFormat("Interactively executing '{0} {1}' in working folder '{2}'", processStartInfo.FileName, processStartInfo.Arguments, processStartInfo.WorkingDirectory);
@@ -1004,8 +1004,8 @@ namespace OTBSurvey
             {
                 // if we just out of the case where we run OOBE; WebClientSvc might need a few seconds to get the OOBE complete date.
                 // SurveyRequest would be run before WebClientSvc updates that date.SO wait an hour before running.
-                var originallyFactoryInstalled = RegistryHelper.GetSetting(k.ConfigKey.OriginallyFactoryInstalled, 0) == 1;
-                int appType = RegistryHelper.GetSetting(k.ConfigKey.AppInstallType, 0);
+                var originallyFactoryInstalled = RegistryHelper.GetSetting(ApplicationConstants.ConfigKey.OriginallyFactoryInstalled, 0) == 1;
+                int appType = RegistryHelper.GetSetting(ApplicationConstants.ConfigKey.AppInstallType, 0);
                 var oobeCompleteDate = OTBSurveyWebClient.DeviceInfo.GetOobeCompleteDate();
                 var utcDate = DateTime.UtcNow.ToString("yyyyMMdd");
                 Log.InfoFormat("Originally Factory Installed: {0} / Current Install Type: {1} / DU OobeDate {2} / UtcNow: {3}",

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using log4net;
 
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 namespace OTBSurvey
 {
@@ -15,7 +15,7 @@ namespace OTBSurvey
 
         public static void CleanOldTempFiles(string endsWith)
         {
-            foreach (var file in Directory.GetFiles(k.File.AppDataPath, "*" + endsWith))
+            foreach (var file in Directory.GetFiles(ApplicationConstants.File.AppDataPath, "*" + endsWith))
             {
                 try
                 {
@@ -37,7 +37,7 @@ namespace OTBSurvey
             {
                 if (cleanOldFiles)
                     CleanOldTempFiles(fileName);
-                string path = Path.Combine(k.File.AppDataPath, Guid.NewGuid() + fileName);
+                string path = Path.Combine(ApplicationConstants.File.AppDataPath, Guid.NewGuid() + fileName);
                 using (var client = new OTBWebClient())
                     client.DownloadFile(url, path);
                 return path;

@@ -59,7 +59,7 @@ namespace OTBSurvey
                 // Credentials, version and UTC timestamp overwrite whatever the caller put in the
                 // event.
                 evt.ApiKey = ApplicationConstants.DawsApiKey;
-                evt.SecretKey = ApplicationConstants.DSK;
+                evt.SecretKey = ApplicationConstants.DawsSecretKey;
                 evt.AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 evt.EventDateTime = DateTime.UtcNow;
 
@@ -113,7 +113,7 @@ namespace OTBSurvey
             try
             {
                 evt.ApiKey = ApplicationConstants.DawsApiKey;
-                evt.SecretKey = ApplicationConstants.DSK;
+                evt.SecretKey = ApplicationConstants.DawsSecretKey;
                 evt.AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 evt.EventDateTime = DateTime.UtcNow;
 

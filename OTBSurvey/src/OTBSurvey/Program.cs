@@ -4,7 +4,7 @@ using System.ServiceProcess;
 using System.Threading.Tasks;
 using log4net.Config;
 
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 namespace OTBSurvey
 {
@@ -15,7 +15,7 @@ namespace OTBSurvey
     {
         public Program()
         {
-            ServiceName = k.ClientProductDisplayName;
+            ServiceName = ApplicationConstants.ClientProductDisplayName;
         }
 
         public static void Main()
@@ -40,7 +40,7 @@ namespace OTBSurvey
         public static bool Start()
         {
             XmlConfigurator.Configure();
-            Directory.CreateDirectory(k.File.AppDataUnlockedPath);
+            Directory.CreateDirectory(ApplicationConstants.File.AppDataUnlockedPath);
             Task.Run(() =>
             {
                 if (Core.PlatinumLogging.InitializePlatinumLogging())

@@ -4,7 +4,7 @@ using System.Linq;
 using System.ServiceModel;
 using log4net;
 
-using k = OTBSurveyWebClient.Constants;
+using ApplicationConstants = OTBSurveyWebClient.Constants;
 
 namespace OTBSurvey
 {
@@ -75,11 +75,11 @@ namespace OTBSurvey
         public bool Initialize(int uiProcessId, string key)
         {
             Key = key;
-            if (key == k.WcfAuthKey)
+            if (key == ApplicationConstants.WcfAuthKey)
             {
                 lock (ClientsSync)
                 {
-                    if (Clients.Count > 1 && key == k.WcfAuthKey)
+                    if (Clients.Count > 1 && key == ApplicationConstants.WcfAuthKey)
                     {
                         try
                         {
@@ -108,7 +108,7 @@ namespace OTBSurvey
         public void NotificationClicked(int exitCode)
         {
             // Only a session that initialized with the key reaches the service.
-            if (OnNotificationClicked != null && Key == k.WcfAuthKey)
+            if (OnNotificationClicked != null && Key == ApplicationConstants.WcfAuthKey)
                 OnNotificationClicked(exitCode);
         }
 

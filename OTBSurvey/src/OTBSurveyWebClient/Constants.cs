@@ -18,10 +18,10 @@ namespace OTBSurveyWebClient
         public const string WcfAuthKey = "WCF-PLACEHOLDER-KEY";
 
         public const string DawsApiKey = "DAWS-PLACEHOLDER-KEY";
-        public const string DSK = "DAWS-PLACEHOLDER-SECRET";
+        public const string DawsSecretKey = "DAWS-PLACEHOLDER-SECRET";
 
         public const string OTBSApiKey = "OTBS-PLACEHOLDER-KEY";
-        public const string OTBSSK = "OTBS-PLACEHOLDER-SECRET";
+        public const string OTBSSecretKey = "OTBS-PLACEHOLDER-SECRET";
         public const string OTBSApiKeyHeaderName = "X-Torritix-OTBSApiKey";
         public const string OTBSEventDateTimeHeaderName = "X-Torritix-EventDateTime";
         public const string OTBSHmacHeaderName = "X-Torritix-Hmac";

@@ -47,7 +47,7 @@ namespace OTBSurveyWebClient
                 // The enum member name becomes the final path segment, for example base +
                 // "SurveyResults".
                 eventUrl = eventUrl + eventType.ToString();
-                HttpWebRequest request = CreateRequest(eventUrl, restfulMethod, httpType, httpRequest, Constants.OTBSApiKey, Constants.OTBSSK);
+                HttpWebRequest request = CreateRequest(eventUrl, restfulMethod, httpType, httpRequest, Constants.OTBSApiKey, Constants.OTBSSecretKey);
 
                 // Timeouts are in milliseconds: 360000 is six minutes, 300000 is five.
                 request.Timeout = 360000;
