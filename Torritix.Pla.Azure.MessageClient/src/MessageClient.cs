@@ -323,7 +323,7 @@
         {
             string webSvcPath = Default_WebSvc_KnownFields;
 
-            List<Field> frozenlist = null;
+            List<Field> knownFields = null;
             // ----------- Make Hmac for Server Authorization ----------------
             string hmac = HmacHelper.GenerateHmac(Configuration.SecretKey, endPointRequest.ToNameValueCollection());
 
@@ -338,11 +338,11 @@
                 }
 
                 // The body is deserialized as a list once the status is a success.
-                frozenlist = response.Content.ReadAsAsync<List<Field>>().Result;
+                knownFields = response.Content.ReadAsAsync<List<Field>>().Result;
 
             }
 
-            return frozenlist;
+            return knownFields;
         }
 
         /// <summary>
@@ -353,7 +353,7 @@
         {
             string webSvcPath = Default_WebSvc_EventTypes;
 
-            List<EventType> frozenlist = null;
+            List<EventType> eventTypes = null;
             // ----------- Make Hmac for Server Authorization ----------------
             string hmac = HmacHelper.GenerateHmac(Configuration.SecretKey, endPointRequest.ToNameValueCollection());
 
@@ -368,10 +368,10 @@
                 }
 
                 // The body is deserialized as a list once the status is a success.
-                frozenlist = response.Content.ReadAsAsync<List<EventType>>().Result;
+                eventTypes = response.Content.ReadAsAsync<List<EventType>>().Result;
 
             }
-            return frozenlist;
+            return eventTypes;
         }
         public string Version()
         {

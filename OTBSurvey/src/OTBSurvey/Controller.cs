@@ -21,7 +21,7 @@ namespace OTBSurvey
         private static readonly ILog Log = DawsClient.Logging.GetWinServiceLogger();
         private readonly AutoResetEvent _forcePollForUpdatesEvt = new AutoResetEvent(false);
         private readonly EventWaitHandle _stopThreadEvt = new EventWaitHandle(false, EventResetMode.ManualReset);
-        private readonly EventWaitHandle _interrupWaitEvt = new EventWaitHandle(false, EventResetMode.AutoReset);
+        private readonly EventWaitHandle _interruptWaitEvt = new EventWaitHandle(false, EventResetMode.AutoReset);
 
         private Timer _pollingTimer = null;
         private Timer _SubmitLaterTimer = null;
@@ -814,9 +814,9 @@ namespace OTBSurvey
                     {
                         try
                         {
-                            using var readerSrvey = XmlReader.Create(State.Default.SurveyXmlFile, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
+                            using var readerSurvey = XmlReader.Create(State.Default.SurveyXmlFile, new XmlReaderSettings() { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null });
                             var docSurvey = new XmlDocument();
-                            docSurvey.Load(readerSrvey);
+                            docSurvey.Load(readerSurvey);
 
                             XmlNodeList xmlAssets = docSurvey.SelectNodes("Survey");
                             surveyId = xmlAssets[0].Attributes["Id"].Value;
@@ -824,7 +824,7 @@ namespace OTBSurvey
                             userEnd = DateTime.UtcNow.ToString("o");
                             userReceived = DateTime.MinValue.ToString("s");
 
-                            readerSrvey.Close();
+                            readerSurvey.Close();
                         }
                         catch (Exception ex2)
                         {

@@ -25,16 +25,16 @@ namespace OTBSurvey
 
             // Enable proxy
 
-            bool figured_out_proxy = EnableProxy2();
+            bool usingProxy = EnableProxy();
 
-            Log.DebugFormat("Web Client instantiated with user-agent header \"{0}\"; Using Proxy: {1}", userAgent, figured_out_proxy);
+            Log.DebugFormat("Web Client instantiated with user-agent header \"{0}\"; Using Proxy: {1}", userAgent, usingProxy);
         }
 
         /// <summary>
         /// Tries the proxy lookup as the impersonated user first, then repeats it in the service's
         /// own context if impersonation fails.
         /// </summary>
-        private bool EnableProxy2()
+        private bool EnableProxy()
         {
             try
             {

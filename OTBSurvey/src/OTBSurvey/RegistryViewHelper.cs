@@ -51,12 +51,12 @@ namespace OTBSurvey
 
             // The text before the first backslash is the hive name, matched without regard to
             // case.
-            int num = keyName.IndexOf('\\');
-            string text = ((num != -1) ? keyName.Substring(0, num).ToUpper(CultureInfo.InvariantCulture) : keyName.ToUpper(CultureInfo.InvariantCulture));
+            int separatorIndex = keyName.IndexOf('\\');
+            string hiveName = ((separatorIndex != -1) ? keyName.Substring(0, separatorIndex).ToUpper(CultureInfo.InvariantCulture) : keyName.ToUpper(CultureInfo.InvariantCulture));
 
             UIntPtr hkey = UIntPtr.Zero;
 
-            switch (text)
+            switch (hiveName)
             {
                 case "HKEY_CURRENT_USER":
                     hkey = (UIntPtr)0x80000001;
@@ -86,12 +86,12 @@ namespace OTBSurvey
 
             // A bare hive name with no subkey path gives null, and so does a path ending right
             // after the backslash, which would reach RegOpenKeyEx as an empty path.
-            if (num == -1 || num == keyName.Length - 1)
+            if (separatorIndex == -1 || separatorIndex == keyName.Length - 1)
             {
                 return null;
             }
 
-            string path = keyName.Substring(num + 1, keyName.Length - num - 1);
+            string path = keyName.Substring(separatorIndex + 1, keyName.Length - separatorIndex - 1);
 
             // The view flag is combined with the access mask; for example KeyRead with Registry32
             // gives 131097 | 0x200.

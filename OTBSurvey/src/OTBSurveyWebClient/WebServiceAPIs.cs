@@ -71,7 +71,7 @@ namespace OTBSurveyWebClient
                 parameters.Add(HttpHelper.buildJSonString("BiosId", DeviceInfo.GetBiosInformation()));
 
                 // The JSON body is sent to the RegisterSystem endpoint with PUT.
-                string fullUrl = HttpHelper.buildJSonRequest(parameters);
+                string httpRequest = HttpHelper.buildJSonRequest(parameters);
                 // One GUID links the sent and returned telemetry events for this single request.
                 string registerTrackingCode = Guid.NewGuid().ToString();
 
@@ -87,7 +87,7 @@ namespace OTBSurveyWebClient
                 // never ran or threw inside it.
                 Impersonator.RunImpersonated(() =>
                 {
-                    res = WebUtils.sendWebRequest(EventType.RegisterSystem, "PUT", "JSON", fullUrl);
+                    res = WebUtils.sendWebRequest(EventType.RegisterSystem, "PUT", "JSON", httpRequest);
                 }, $"Sending web request {EventType.RegisterSystem}");
 
                 // When res is null, reading StatusCode throws here; the empty catch swallows that,
@@ -169,7 +169,7 @@ namespace OTBSurveyWebClient
 
                 string httpRequest = HttpHelper.CreateUrl(parameters);
 
-                string configRqstTtrackingCode = Guid.NewGuid().ToString();
+                string configRqstTrackingCode = Guid.NewGuid().ToString();
                 // Unlike RegisterSystem, a telemetry failure on the sent event here cannot abort
                 // the request.
                 try
@@ -178,7 +178,7 @@ namespace OTBSurveyWebClient
                     {
                         EventType = DawsClient.EventType.OtherInformational,
                         ItemName = "SurveyAppConfigSent",
-                        EventTrackingCode = configRqstTtrackingCode
+                        EventTrackingCode = configRqstTrackingCode
                     });
                 }
                 catch { }
@@ -196,7 +196,7 @@ namespace OTBSurveyWebClient
                         EventType = DawsClient.EventType.OtherInformational,
                         ItemName = "SurveyAppConfigReturned",
                         ExitCode = (int)res.StatusCode,
-                        EventTrackingCode = configRqstTtrackingCode
+                        EventTrackingCode = configRqstTrackingCode
                     });
                 }
                 catch { }

@@ -317,9 +317,9 @@ namespace OTBSurveyWebClient
                     {
                         if (data[i] == 208)
                         {
-                            int NumUint1 = Convert.ToInt32(data[i + 9]);
-                            int NumUint2 = Convert.ToInt32(data[i + 8]);
-                            Result = (short)(NumUint1 * 256 + NumUint2);
+                            int highByte = data[i + 9];
+                            int lowByte = data[i + 8];
+                            Result = (short)(highByte * 256 + lowByte);
                             _platformId = Result.ToString("X4");
                             break;
                         }
@@ -638,8 +638,8 @@ namespace OTBSurveyWebClient
                         "EndTimeStamp");
                     if (value != null)
                     {
-                        SYSTEMTIME lastBootUpTime = new SYSTEMTIME();
-                        int sizeOfStruct = System.Runtime.InteropServices.Marshal.SizeOf(lastBootUpTime);
+                        SYSTEMTIME systemTime = new SYSTEMTIME();
+                        int sizeOfStruct = System.Runtime.InteropServices.Marshal.SizeOf(systemTime);
                         IntPtr ptrReadData = System.Runtime.InteropServices.Marshal.AllocHGlobal(sizeOfStruct);
                         try
                         {
@@ -647,13 +647,13 @@ namespace OTBSurveyWebClient
                             // cache empty. The HGlobal block is freed either way.
                             System.Runtime.InteropServices.Marshal.Copy(value, 0, ptrReadData, sizeOfStruct);
 
-                            lastBootUpTime = (SYSTEMTIME)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrReadData, lastBootUpTime.GetType());
+                            systemTime = (SYSTEMTIME)System.Runtime.InteropServices.Marshal.PtrToStructure(ptrReadData, systemTime.GetType());
                         }
                         finally
                         {
                             System.Runtime.InteropServices.Marshal.FreeHGlobal(ptrReadData);
                         }
-                        _ocd = lastBootUpTime.Year + "-" + lastBootUpTime.Month + "-" + lastBootUpTime.Day;
+                        _ocd = systemTime.Year + "-" + systemTime.Month + "-" + systemTime.Day;
                     }
                     else
                     {
