@@ -214,7 +214,7 @@ namespace DawsClient
                     {
                         // Type 208 (0xD0) holds the platform id at offsets 8 and 9 of the
                         // structure, stored little-endian.
-                        if ((int)myarr[k] == 208)
+                        if (myarr[k] == 208)
                         {
                             int highByte = myarr[k + 9];
                             int lowByte = myarr[k + 8];

@@ -126,8 +126,7 @@
             client.BaseAddress = new Uri(webSvcEndPoint);
             // new TimeSpan(0, 0, timeOut) treats the value as seconds. Configuration.Timeout is
             // never below 1, so the client timeout is never zero.
-            var TimeOut = new TimeSpan(0, 0, timeOut);
-            client.Timeout = TimeOut;
+            client.Timeout = new TimeSpan(0, 0, timeOut);
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             return client;
         }

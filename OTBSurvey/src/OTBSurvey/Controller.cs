@@ -326,7 +326,7 @@ namespace OTBSurvey
             response = OTBSurveyWebClient.WebServiceAPIs.SurveyRequest();
             using (RegistryKey thisAppKey = Registry.LocalMachine.OpenSubKey(String.Format("SOFTWARE\\{0}\\{1}", ApplicationConstants.SystemKeyBase, ApplicationConstants.ClientProductDisplayName)))
             {
-                if (thisAppKey != null && (Int32)thisAppKey.GetValue(ApplicationConstants.ConfigKey.Debug_UseLocalResponseXMLFile, (Int32)0) == 1)
+                if (thisAppKey != null && (Int32)thisAppKey.GetValue(ApplicationConstants.ConfigKey.Debug_UseLocalResponseXMLFile, 0) == 1)
                 {
                     string thisAppPath = ApplicationConstants.File.AppPath + "OTBSXml.xml";
                     StreamReader sr1 = new StreamReader(thisAppPath);
@@ -428,7 +428,7 @@ namespace OTBSurvey
                             {
                                 if (thisAppKey != null)
                                 {
-                                    if ((Int32)thisAppKey.GetValue(ApplicationConstants.ConfigKey.Debug_UseDebugCode, (Int32)0) == 1)
+                                    if ((Int32)thisAppKey.GetValue(ApplicationConstants.ConfigKey.Debug_UseDebugCode, 0) == 1)
                                     {
                                         ffn = ApplicationConstants.File.AppPath + "OTBSurveyFrame.exe";
                                     }
@@ -742,7 +742,7 @@ namespace OTBSurvey
             if (_pollingTimer != null) _pollingTimer.Dispose();
             _pollingTimer = new Timer(SurveyRequestTimerExpired,
                 String.Format("Scheduled for {0} minutes by SetPollingTimer", State.Default.SurveyCheckInterval),
-                TimeSpan.FromMinutes(State.Default.SurveyCheckInterval), TimeSpan.FromMilliseconds(-1));
+                TimeSpan.FromMinutes(State.Default.SurveyCheckInterval), Timeout.InfiniteTimeSpan);
         }
 
         private string CreateSurveyResponseXmlFile(string optOut)
@@ -997,7 +997,7 @@ namespace OTBSurvey
                 if (_pollingTimer != null) _pollingTimer.Dispose();
                 _pollingTimer = new Timer(SurveyRequestTimerExpired,
                     String.Format("Scheduled for {0} minutes by SetPollingTimer", minsTilNextPoll),
-                    TimeSpan.FromMinutes(minsTilNextPoll), TimeSpan.FromMilliseconds(-1));
+                    TimeSpan.FromMinutes(minsTilNextPoll), Timeout.InfiniteTimeSpan);
                 return;
             }
             else
@@ -1016,7 +1016,7 @@ namespace OTBSurvey
                     if (_pollingTimer != null) _pollingTimer.Dispose();
                     _pollingTimer = new Timer(SurveyRequestTimerExpired,
                         "Scheduled for 60 minutes by SetPollingTimer (OOBE Case)",
-                        TimeSpan.FromMinutes(60), TimeSpan.FromMilliseconds(-1));
+                        TimeSpan.FromMinutes(60), Timeout.InfiniteTimeSpan);
                 }
                 else
                 {
@@ -1024,7 +1024,7 @@ namespace OTBSurvey
                     if (_pollingTimer != null) _pollingTimer.Dispose();
                     _pollingTimer = new Timer(SurveyRequestTimerExpired,
                         "Scheduled for immediate expiration by SetPollingTimer",
-                        TimeSpan.FromMilliseconds(0), TimeSpan.FromMilliseconds(-1));
+                        TimeSpan.Zero, Timeout.InfiniteTimeSpan);
 
                 }
             }
@@ -1039,7 +1039,7 @@ namespace OTBSurvey
             if (_pollingTimer != null) _pollingTimer.Dispose();
             _pollingTimer = new Timer(SurveyRequestTimerExpired,
                 String.Format("Scheduled for {0} minutes by SetPollingTimer", State.Default.SurveyCheckInterval),
-                TimeSpan.FromMinutes(State.Default.SurveyCheckInterval), TimeSpan.FromMilliseconds(-1));
+                TimeSpan.FromMinutes(State.Default.SurveyCheckInterval), Timeout.InfiniteTimeSpan);
         }
 
         private void SurveyRequestTimerExpired(object obj)
@@ -1098,7 +1098,7 @@ namespace OTBSurvey
             MiscUtils.LogEventToDaws(new DawsClient.Event { EventType = DawsClient.EventType.SystemUXEvents_ActivityLaunched, ItemName = "SubmitLaterTimerStarted", EventDateTime = DateTime.UtcNow }, true);
 
             if (_SubmitLaterTimer != null) _SubmitLaterTimer.Dispose();
-            _SubmitLaterTimer = new Timer(SubmitLaterTimerExpired, null, timerInterval, -1);
+            _SubmitLaterTimer = new Timer(SubmitLaterTimerExpired, null, timerInterval, Timeout.Infinite);
 
             var intervalLeft = _SubmitLaterTimerInterval - timerInterval;
             State.Default.SubmitLaterTimerStartTime = DateTime.Now.AddMilliseconds(-intervalLeft);
@@ -1151,7 +1151,7 @@ namespace OTBSurvey
             MiscUtils.LogEventToDaws(new DawsClient.Event { EventType = DawsClient.EventType.SystemUXEvents_ActivityLaunched, ItemName = "PromptUserLaterTimerStart", EventDateTime = DateTime.UtcNow }, true);
 
             if (_PromptUserLaterTimer != null) _PromptUserLaterTimer.Dispose();
-            _PromptUserLaterTimer = new Timer(PromptUserLaterTimerExpired, null, timerInterval, -1);
+            _PromptUserLaterTimer = new Timer(PromptUserLaterTimerExpired, null, timerInterval, Timeout.Infinite);
             var intervalLeft = _PromptUserLaterTimerInterval - timerInterval;
             State.Default.PromptUserLaterTimerStartTime = DateTime.Now.AddMilliseconds(-intervalLeft);
             State.Default.Save();

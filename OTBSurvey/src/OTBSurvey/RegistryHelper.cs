@@ -184,8 +184,7 @@ namespace OTBSurvey
                 {
                     using (subKey)
                     {
-                        object ret = subKey.GetValue(valueName);
-                        return ret;
+                        return subKey.GetValue(valueName);
                     }
                 }
             }

@@ -41,8 +41,7 @@ namespace OTBSurveyWebClient
             using (var hmacsha256 = new HMACSHA256(key))
             {
                 byte[] hashBytes = hmacsha256.ComputeHash(data);
-                string save = Convert.ToBase64String(hashBytes);
-                return save;
+                return Convert.ToBase64String(hashBytes);
             }
         }
 

@@ -32,7 +32,7 @@ namespace OTBSurveyWebClient
 
         public static string buildJSonRequest(List<string> queryStringParameters)
         {
-            List<string> modifiedParameters = new List<string>(); ;
+            List<string> modifiedParameters = new List<string>();
             foreach (string parameter in queryStringParameters)
             {
                 if (parameter != null)

@@ -60,14 +60,14 @@ namespace OTBSurveyWebClient
                     // UTF-16 bytes are sent only for SurveyResults when UTFSetting is "utf-16".
                     // Every other body has its encoding declaration rewritten to utf-8 and is sent
                     // as UTF-8.
-                    Byte[] bytes = Encoding.Unicode.GetBytes(httpRequest.ToString());
+                    Byte[] bytes = Encoding.Unicode.GetBytes(httpRequest);
                     if (eventType == EventType.SurveyResults && OTBSurvey.State.Default.UTFSetting == "utf-16")
                     {
                         request.ContentType = "application/xml; charset=utf-16";
                     }
                     else
                     {
-                        var inString = httpRequest.ToString().Replace("utf-16", "utf-8");
+                        var inString = httpRequest.Replace("utf-16", "utf-8");
                         inString = inString.Replace("UTF-16", "utf-8");
                         bytes = Encoding.UTF8.GetBytes(inString);
                     }
@@ -327,7 +327,7 @@ namespace OTBSurveyWebClient
                         // Skips the formatted part using its length byte, then scans to the
                         // double-zero that ends the string set. The loop's i += 2 then steps past
                         // that terminator.
-                        i = i + (int)data[i + 1];
+                        i = i + data[i + 1];
                         while ((data[i] != 0) || (data[i + 1] != 0))
                         {
                             i++;
@@ -599,9 +599,8 @@ namespace OTBSurveyWebClient
             try
             {
                 var searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
-                foreach (var o in searcher.Get())
+                foreach (System.Management.ManagementObject queryObj in searcher.Get())
                 {
-                    var queryObj = (System.Management.ManagementObject)o;
                     _osTypeId = ((UInt16)queryObj["OSType"]).ToString();
                     _osVersion = (string)queryObj["Version"];
                     _osOtherId = ((UInt32)queryObj["OperatingSystemSKU"]).ToString();
@@ -694,8 +693,7 @@ namespace OTBSurveyWebClient
 
             public static string GetServiceTagFromDll()
             {
-                string serviceTag = _GetServiceTag();
-                return serviceTag;
+                return _GetServiceTag();
             }
         }
     }
